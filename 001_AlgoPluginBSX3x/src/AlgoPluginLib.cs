@@ -19,6 +19,9 @@ namespace AlgoPluginBSX3x
         // Magneto plot
         private const double IIRCOEFF = 0.96f;
 
+        // Filter states of the magnetic field and the angle, kept across samples
+        private double _magneticFieldIIR, _angleIIR;
+
         /// <summary>
         /// This is static but reassigned in every constructor. A second plug-in instance would
         /// replace the event that the first instance's worker thread waits on.
@@ -1294,13 +1297,12 @@ namespace AlgoPluginBSX3x
             BaseData<float> correctedMagData = new BaseData<float>();
             _managedApiWrapper.GetCorreAccelDataInMs2(ref correctedAccelData);
             _managedApiWrapper.GetCorrectedMagDataInMTesla(ref correctedMagData);
-            UpdateMagneticfields(correctedAccelData, correctedMagData);
+            UpdateMagneticfields((Data<float>)correctedAccelData, (Data<float>)correctedMagData);
         }
 
         /// <summary>
-        /// Each call starts both filter states at zero, so every output is just 0.04 times its
-        /// input (1 - 0.96) and no history carries over between samples. Note that magneticFieldIIR
-        /// is fed the angle and angleIIR is fed the field magnitude.
+        /// Both filter states carry over between samples: magneticFieldIIR smooths the field
+        /// magnitude and angleIIR the angle between the corrected accel and mag vectors.
         /// </summary>
         private void UpdateMagneticfields(Data<float> correctedAccel, Data<float> correctedMag)
         {
@@ -1308,7 +1310,6 @@ namespace AlgoPluginBSX3x
             double cdy = correctedMag.DataY;
             double cdz = correctedMag.DataZ;
             double dotProduct, angle, magfield_f, dotAngle;
-            double magneticFieldIIR = 0.0, angleIIR = 0.0;
             double magMagnitude;
 
             // Dot product of two input vectors = x1*x2 + y1*y2 + z1*z2
@@ -1342,11 +1343,11 @@ namespace AlgoPluginBSX3x
             dotAngle = angle;
 
             // IIR of the field
-            magneticFieldIIR = IIRCOEFF * magneticFieldIIR + (1.0 - IIRCOEFF) * dotAngle;
-            angleIIR = IIRCOEFF * angleIIR + (1.0 - IIRCOEFF) * magfield_f;
+            _magneticFieldIIR = IIRCOEFF * _magneticFieldIIR + (1.0 - IIRCOEFF) * magfield_f;
+            _angleIIR = IIRCOEFF * _angleIIR + (1.0 - IIRCOEFF) * dotAngle;
 
             // get all data from SC api and send it to UI for plotting
-            CorrectedDataEvent(correctedMag, magneticFieldIIR, angleIIR);
+            CorrectedDataEvent(correctedMag, _magneticFieldIIR, _angleIIR);
         }
 
         private string GetDirection(float heading)

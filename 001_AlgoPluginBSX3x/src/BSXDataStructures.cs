@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using BSTASICS.Misc;
 
 namespace AlgoPluginBSX3x
 {

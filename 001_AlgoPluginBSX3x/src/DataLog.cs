@@ -372,7 +372,8 @@ namespace AlgoPluginBSX3x
 
             // The invariant culture keeps the month abbreviation and digits the same on every
             // machine, so the log parses the same way regardless of locale.
-            string currentDate = DateTime.Now.ToString("MMM-dd-yyyy", CultureInfo.InvariantCulture) + " ; " + DateTime.Now.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+            this._startTime = DateTime.Now;
+            string currentDate = this._startTime.ToString("MMM-dd-yyyy", CultureInfo.InvariantCulture) + " ; " + this._startTime.ToString("HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
             this._filehandler.WriteLine("# Start: " + currentDate);            
 
             // Each column list must match, in order and count, the Log... calls in the matching

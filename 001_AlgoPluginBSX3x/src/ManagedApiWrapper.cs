@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using AlgoPluginInterface;
-using BSTASICS;
-using BRIVONORUtil;
+using BSTUtil;
 
 namespace AlgoPluginBSX3x
 {
@@ -702,15 +701,15 @@ namespace AlgoPluginBSX3x
                 // nothing is thrown.
                 if (_objInitParam.accelspec_status == 0)
                 {
-                    BRIVONORTraceLog.WriteLineIf(BRIVONORTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Accel config values \n");
+                    BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Accel config values \n");
                 }
                 if (_objInitParam.magspec_status == 0)
                 {
-                    BRIVONORTraceLog.WriteLineIf(BRIVONORTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Mag config values \n");
+                    BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Mag config values \n");
                 }
                 if (_objInitParam.gyrospec_status == 0)
                 {
-                    BRIVONORTraceLog.WriteLineIf(BRIVONORTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Gyro config values \n");
+                    BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Gyro config values \n");
                 }
             }
         }

@@ -86,8 +86,8 @@ namespace AlgoPluginDataManager
                         _objBmi[registerAddress] = memoryMap[index];
 
                         // memoryMap[2] is the start address of the packet, not of the current
-                        // register. So these blocks run once per payload byte and always use
-                        // memoryMap[6], the first payload byte.
+                        // register. So these blocks run once per payload byte, and the com-page
+                        // block always uses memoryMap[6], the first payload byte.
                         if (memoryMap[2] == 5)
                         {
                             _comPageRegister = memoryMap[6];
@@ -99,7 +99,7 @@ namespace AlgoPluginDataManager
 
                         if (memoryMap[2] == 4)
                         {
-                            _objBmi.AssignMagTrimValues(_magTrimRegisterAddress, memoryMap[6]);
+                            _objBmi.AssignMagTrimValues(_magTrimRegisterAddress, memoryMap[index]);
                             // The trim address moves on by one for each payload byte of every
                             // packet that starts at 4, and it is never reset here. Later packets
                             // keep counting up from where the last one stopped.
@@ -146,6 +146,7 @@ namespace AlgoPluginDataManager
 
             switch (shuttleID)
             {
+                case "0x18":
                 case "0x58":
                     SetBoardPowerDetails(true, true);
                     ConfigureSensor(shuttleID);
@@ -630,6 +631,44 @@ namespace AlgoPluginDataManager
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Polls the configured I2C addresses until one answers with the expected chip ID.
+        /// </summary>
+        /// <param name="objAsicConfigData">ASIC data holding the candidate addresses and the chip-ID register.</param>
+        /// <param name="objAsic">Asic that is pointed at each address.</param>
+        /// <returns>0 when an address answers with the chip ID, -1 when none does.</returns>
+        protected override int I2CPolling(AsicConfiguredData objAsicConfigData, Asic objAsic)
+        {
+            byte chipIDLocation = objAsicConfigData.ChipIDInfo.Location;
+            foreach (I2CAddressConfig objI2CAddressConfig in objAsicConfigData.objI2CDetails.I2CAddressConfigCollection)
+            {
+                objAsic.I2CAddress = Convert.ToUInt16(Convert.ToByte(objI2CAddressConfig.I2CAddress, 16));
+                objAsic.SelectedSensorInterface = ESensorInterface.I2C;
+                // The image is cleared first, so only a reply from this address can fill it.
+                objAsic.TransmitCommand = false;
+                objAsic[chipIDLocation] = 0;
+                objAsic.TransmitCommand = true;
+                // The magnetometer has to be powered before its chip ID can be read.
+                if (objAsicConfigData.GetType().Name == "MagConfiguredData")
+                {
+                    objAsic.Write(objAsicConfigData.PowerControl.Location, objAsicConfigData.PowerControl.RegisterValue);
+                    Thread.Sleep(500);
+                }
+                objAsic.Read(chipIDLocation);
+                // Protocol_MemoryMapUpdate writes the reply into the image; it is awaited up to 500 ms.
+                for (int wait = 0; wait < 50 && objAsic[chipIDLocation] != objAsicConfigData.ChipIDInfo.RegisterValue; wait++)
+                {
+                    Thread.Sleep(10);
+                }
+                if (objAsic[chipIDLocation] == objAsicConfigData.ChipIDInfo.RegisterValue)
+                {
+                    objAsicConfigData.objI2CDetails.LoadAddress = objI2CAddressConfig.I2CAddress;
+                    return 0;
+                }
+            }
+            return -1;
         }
 
         protected override void SetMagConfig(int mode)

@@ -1,7 +1,6 @@
 using BSTAsics;
 using System;
 using System.Xml.Linq;
-using BSTCommunication;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -11,7 +10,6 @@ using XMLConfigLib;
 using BSTProtocol;
 using XMLConfigData;
 using BSTUtil;
-using BSTPDCUtil;
 using AlgoPluginInterface;
 
 namespace AlgoPluginDataManager
@@ -36,6 +34,14 @@ namespace AlgoPluginDataManager
             EnhancedRegular,
             HighAccuracy
         }
+
+        #region control features
+        // Features and values of the board's controls updates, as Protocol_Controlsupdate switches on them
+        private const byte SENSOR_VDD_CONTROL = 1, SENSOR_IO_DIR = 2, SENSOR_IO_PIN = 3, SPI_MODE = 4, SPI_LENGTH = 5,
+            SPI_SPEED = 6, I2C_SPEED = 7, HOST_INTERFACE_CONFIG = 8;
+        private const ushort VDD1 = 1, VDD2 = 2, VDD3 = 3, VDD4 = 4, VDD5 = 5, VDD6 = 6, VDD7 = 7, VDD8 = 8, VDD9 = 9;
+        private const ushort INT_1 = 1, INT_2 = 2, INT_3 = 3, INT_4 = 4, INT_5 = 5, INT_6 = 6, INT_7 = 7, INT_8 = 8, INT_9 = 9;
+        #endregion
 
         #region private variables
         private AccelAsic _objAccel;
@@ -155,6 +161,7 @@ namespace AlgoPluginDataManager
             // Takes a snapshot of every configured stream, so that later modes can rebuild the
             // active list after modes 0 and 1 have removed the gyro.
             _objBSXStreaming.AddRange(_objActiveStreamingList);
+            DefaultLoadSettingsforBSX();
 
         }
 
@@ -337,19 +344,19 @@ namespace AlgoPluginDataManager
         public override int SetLibraryMode(int accelOpMode)
         {
             int libMode = 0;
-            if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
+            if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
             {
                 libMode = 0;
             }
-            else if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
+            else if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
             {
                 libMode = 98308;
             }
-            else if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
+            else if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
             {
                 libMode = 98373;
             }
-            else if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
+            else if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
             {
                 libMode = 0x1;
             }
