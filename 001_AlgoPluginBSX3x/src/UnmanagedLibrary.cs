@@ -23,11 +23,6 @@ namespace AlgoPluginBSX3x
         /// </summary>
         private static readonly bool _isWindows = Path.DirectorySeparatorChar == '\\';
 
-        /// <summary>
-        /// Cleared when "libdl.so.2" is not found, so later calls go to "libdl"
-        /// </summary>
-        private static bool _useLibdl2 = true;
-
         [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibrary(string fileName);
 
@@ -38,53 +33,22 @@ namespace AlgoPluginBSX3x
         private static extern bool FreeLibrary(IntPtr module);
 
         [DllImport("libdl.so.2", EntryPoint = "dlopen")]
-        private static extern IntPtr DlOpen2(string fileName, int flags);
-
-        [DllImport("libdl.so.2", EntryPoint = "dlsym")]
-        private static extern IntPtr DlSym2(IntPtr handle, string name);
-
-        [DllImport("libdl.so.2", EntryPoint = "dlclose")]
-        private static extern int DlClose2(IntPtr handle);
-
-        [DllImport("libdl", EntryPoint = "dlopen")]
         private static extern IntPtr DlOpen(string fileName, int flags);
 
-        [DllImport("libdl", EntryPoint = "dlsym")]
+        [DllImport("libdl.so.2", EntryPoint = "dlsym")]
         private static extern IntPtr DlSym(IntPtr handle, string name);
 
-        [DllImport("libdl", EntryPoint = "dlclose")]
+        [DllImport("libdl.so.2", EntryPoint = "dlclose")]
         private static extern int DlClose(IntPtr handle);
 
         private static IntPtr OpenLibrary(string path)
         {
-            if (_isWindows)
-            {
-                return LoadLibrary(path);
-            }
-
-            if (_useLibdl2)
-            {
-                try
-                {
-                    return DlOpen2(path, RTLD_NOW);
-                }
-                catch (DllNotFoundException)
-                {
-                    _useLibdl2 = false;
-                }
-            }
-
-            return DlOpen(path, RTLD_NOW);
+            return _isWindows ? LoadLibrary(path) : DlOpen(path, RTLD_NOW);
         }
 
         private static IntPtr FindEntryPoint(IntPtr handle, string name)
         {
-            if (_isWindows)
-            {
-                return GetProcAddress(handle, name);
-            }
-
-            return _useLibdl2 ? DlSym2(handle, name) : DlSym(handle, name);
+            return _isWindows ? GetProcAddress(handle, name) : DlSym(handle, name);
         }
 
         private static void CloseLibrary(IntPtr handle)
@@ -92,10 +56,6 @@ namespace AlgoPluginBSX3x
             if (_isWindows)
             {
                 FreeLibrary(handle);
-            }
-            else if (_useLibdl2)
-            {
-                DlClose2(handle);
             }
             else
             {

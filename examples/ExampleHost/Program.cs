@@ -29,7 +29,7 @@ namespace ExampleHost
             { "init", "init SHUTTLEID sensor|file" }, { "name", "name" }, { "source", "source" },
             { "import", "import PATH AccelMag|AccelGyro|AccelGyroMag Raw|Graviy Raw|Radians Raw RESOLUTION ACCELHZ MAGHZ GYROHZ" },
             { "modes", "modes" }, { "mode", "mode NAME" }, { "rate", "rate" }, { "sensors", "sensors MODE" },
-            { "select", "select SENSOR UNIT [| SENSOR UNIT ...]  (pairs separated by '|', the unit is the last word)" },
+            { "select", "select SENSOR UNIT [| SENSOR UNIT ...]  (pairs listed by 'sensors MODE', separated by '|')" },
             { "start", "start" }, { "stop", "stop" },
             { "accel", "accel MODE LIBRATE RANGE SAMPLINGRATE BANDWIDTH  (-1 keeps a setting)" },
             { "mag", "mag MODE LIBRATE SAMPLINGRATE  (-1 keeps a setting)" },
@@ -195,13 +195,13 @@ namespace ExampleHost
                 Expect(_usage.ContainsKey(command));
                 Run(command, words.Skip(1).ToArray(), rest);
             }
-            catch (Exception ex) when (ex is UsageException || ex is FormatException || ex is OverflowException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
-                Print("usage: {0}", _usage.ContainsKey(command) ? _usage[command] : string.Join(", ", _usage.Keys));
+                Print("{0}", _usage.ContainsKey(command) ? "usage: " + _usage[command] : "commands: " + string.Join(", ", _usage.Keys));
             }
             catch (Exception ex)
             {
-                Print("{0} failed: {1}", command, (ex.InnerException ?? ex).Message);
+                Print("{0} failed: {1}", command, ex.GetBaseException().Message.Split('\n')[0]);
             }
         }
 
@@ -353,7 +353,13 @@ namespace ExampleHost
                 string item = pair.Trim();
                 int space = item.LastIndexOf(' ');
                 Expect(space > 0);
-                configs.Add(new StreamingConfig() { _virtualSensor = item.Substring(0, space).Trim(), _dataUnit = item.Substring(space + 1) });
+                StreamingConfig config = new StreamingConfig() { _virtualSensor = item.Substring(0, space).Trim(), _dataUnit = item.Substring(space + 1) };
+
+                // A host's screen offers only the pairs the plug-in lists; an unknown pair would
+                // fail on every sample.
+                List<string> units;
+                Expect(_plugin.GetAllModes().Any(m => _plugin.GetVirtualSensorDetails(m).TryGetValue(config._virtualSensor, out units) && units.Contains(config._dataUnit)));
+                configs.Add(config);
             }
 
             _selected = configs.Select(c => c._virtualSensor + " (" + c._dataUnit + ")").ToArray();
@@ -397,11 +403,14 @@ namespace ExampleHost
             Print("sic: {0} | {1} | {2}", Values(sic.MatrixOne), Values(sic.MatrixTwo), Values(sic.MatrixThree));
         }
 
+        /// <summary>
+        /// A bad argument throws FormatException, as the parsers do, so that the usage is printed.
+        /// </summary>
         private static void Expect(bool condition)
         {
             if (!condition)
             {
-                throw new UsageException();
+                throw new FormatException();
             }
         }
 
@@ -410,13 +419,6 @@ namespace ExampleHost
             T value;
             Expect(Enum.TryParse(text, true, out value));
             return value;
-        }
-
-        /// <summary>
-        /// Thrown for a bad command or argument, so that its usage is printed.
-        /// </summary>
-        private class UsageException : Exception
-        {
         }
 
         #endregion Commands
