@@ -236,11 +236,10 @@ namespace AlgoPluginDataManager
        ///</summary>
         public override void Dispose()
         {
-            // Clearing both flags lets the reader thread leave its loops. _modeChanging is set
-            // false here, so the inner loop may still run once more until it reaches a null
-            // handle.
+            // Clearing _dataCollectionStarted and setting _modeChanging lets the reader thread
+            // leave both its loops, even before it has reached the end of the file.
             _dataCollectionStarted = false;
-            _modeChanging = false;
+            _modeChanging = true;
             _fileHandler = null;
             _timer.TimerStop();
             _timer.Dispose();

@@ -839,8 +839,8 @@ namespace AlgoPluginDataManager
                     if (memoryMap[6] == _validChipID)
                     {
                         _validI2CAddressFound = true;
-                        _waitingForI2CPollingResponse.Set();
                         _isPollingInitiated = false;
+                        _waitingForI2CPollingResponse.Set();
                     }
                 }
             }
