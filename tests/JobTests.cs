@@ -164,6 +164,7 @@ namespace AlgoPlugin.Tests
                 Assert.Equal(3, plugin.GetChannelsCount("Raw-Acc"));
                 Assert.Equal(1, plugin.GetChannelsCount("Step counter"));
                 Assert.Equal(new long[] { -2000, 2000, 3 }, plugin.GetPlotterRange(NineAxisMode, "Raw-Gyro", "°/s"));
+                Assert.Equal(new long[] { -180, 360, 3 }, plugin.GetPlotterRange(NineAxisMode, "Orientation sensor", plugin.GetDefaultUnit("Orientation sensor")));
                 try
                 {
                     plugin.ConfigSensorSettings(new AccelConfig() { Mode = -1, LibraryDataRate = -1, SensorRange = 8, SensorSamplingRate = -1, SensorBandwidth = -1 });
@@ -183,7 +184,8 @@ namespace AlgoPlugin.Tests
 
         /// <summary>
         /// J7: live streaming hands each selected virtual sensor the board's samples in the
-        /// selected unit, and raises the calibration (with the gyro in dps) and orientation events.
+        /// selected unit, and raises the calibration (with the gyro in dps) and orientation events;
+        /// the corrected-data event's field is the field magnitude smoothed across the samples.
         /// </summary>
         [Fact]
         public void J7_StreamLiveData()
@@ -192,6 +194,14 @@ namespace AlgoPlugin.Tests
             {
                 List<float[]> calibrationGyro = new List<float[]>();
                 List<string> directions = new List<string>();
+                List<double[]> fields = new List<double[]>();
+                plugin.CorrectedDataEvent += (mag, field, angle) =>
+                {
+                    lock (fields)
+                    {
+                        fields.Add(new[] { Math.Sqrt((mag.DataX * mag.DataX) + (mag.DataY * mag.DataY) + (mag.DataZ * mag.DataZ)), field });
+                    }
+                };
                 plugin.CalibrationChangedEvent += (status, gyro) =>
                 {
                     lock (calibrationGyro)
@@ -231,35 +241,71 @@ namespace AlgoPlugin.Tests
                     Assert.NotEmpty(directions);
                     Assert.All(directions, direction => Assert.Contains(direction, new[] { "N", "NE", "E", "SE", "S", "SW", "W", "NW" }));
                 }
+
+                lock (fields)
+                {
+                    double smoothed = 0;
+                    Assert.NotEmpty(fields);
+                    foreach (double[] field in fields)
+                    {
+                        smoothed = (0.96f * smoothed) + ((1 - 0.96f) * field[0]);
+                        Assert.Equal(smoothed, field[1], 3);
+                    }
+                }
             });
         }
 
         /// <summary>
         /// J8: a logged file (accel in m/s2, mag and gyro raw) replays row by row, each accel
         /// converted to raw counts and back by the library, and at its end the plug-in asks the
-        /// host to stop.
+        /// host to stop. The dot decimals parse the same where the culture's separator is a comma,
+        /// and the file replays again after a file with an unreadable number was loaded.
         /// </summary>
         [Fact]
         public void J8_ReplayLoggedData()
         {
-            TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
+            try
             {
-                double[][] rows = Enumerable.Range(0, 12).Select(i => new double[] { 0.5 * i, -0.25 * i, 9.8 - (0.1 * i), 320, -160, 480, 16, -8, 4 }).ToArray();
-                DataImportConfiguration config = TestSupport.RawImport(TestSupport.WriteLoggedFile("j8.csv", 10, rows), 12, 100, 100, 100);
-                config.DataLogAccelUnit = DataImportConfiguration.AccelUnits.Graviy;
-                TestSupport.Select(plugin, "Raw-Acc", "m/s2");
-                TestSupport.Load(plugin, config, NineAxisMode);
-                List<List<ProcessedData>> received = TestSupport.Replay(plugin);
-
-                List<float[]> values = received.Select(data => TestSupport.Xyz(data[0])).ToList();
-                float[][] expected = rows.Select(row => row.Take(3).Select(v => (float)(Math.Round(v * 1024 / 9.80665, MidpointRounding.AwayFromZero) * 9.80665 / 1024)).ToArray()).ToArray();
-                Assert.Equal(rows.Length + 1, values.Count);
-                Assert.True(TestSupport.Near(expected[0], values[0]));
-                for (int i = 0; i < rows.Length; i++)
+                TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
                 {
-                    Assert.True(TestSupport.Near(expected[i], values[i + 1]), "row " + i);
-                }
-            });
+                    CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    double[][] rows = Enumerable.Range(0, 12).Select(i => new double[] { 0.5 * i, -0.25 * i, 9.8 - (0.1 * i), 320, -160, 480, 16, -8, 4 }).ToArray();
+                    string file = TestSupport.WriteLoggedFile("j8.csv", 10, rows);
+                    string unreadable = Path.Combine(TestSupport.Folder, "j8bad.csv");
+                    File.WriteAllText(unreadable, "time,values\n0,1..5,2,3,4,5,6,7,8,9\n");
+                    Func<string, DataImportConfiguration> import = path =>
+                    {
+                        DataImportConfiguration config = TestSupport.RawImport(path, 12, 100, 100, 100);
+                        config.DataLogAccelUnit = DataImportConfiguration.AccelUnits.Graviy;
+                        return config;
+                    };
+                    float[][] expected = rows.Select(row => row.Take(3).Select(v => (float)(Math.Round(v * 1024 / 9.80665, MidpointRounding.AwayFromZero) * 9.80665 / 1024)).ToArray()).ToArray();
+                    TestSupport.Select(plugin, "Raw-Acc", "m/s2");
+                    TestSupport.Load(plugin, import(file), NineAxisMode);
+
+                    foreach (string replaced in new[] { null, unreadable })
+                    {
+                        if (replaced != null)
+                        {
+                            Assert.Equal(DataImportConfiguration.FileLoadStatus.NewFileAdded, plugin.SetDataImportConfiguration(import(replaced)));
+                            Thread.Sleep(20);
+                            Assert.Equal(DataImportConfiguration.FileLoadStatus.NewFileAdded, plugin.SetDataImportConfiguration(import(file)));
+                        }
+
+                        List<float[]> values = TestSupport.Replay(plugin).Select(data => TestSupport.Xyz(data[0])).ToList();
+                        Assert.Equal(rows.Length + 1, values.Count);
+                        Assert.True(TestSupport.Near(expected[0], values[0]));
+                        for (int i = 0; i < rows.Length; i++)
+                        {
+                            Assert.True(TestSupport.Near(expected[i], values[i + 1]), "row " + i);
+                        }
+                    }
+                });
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            }
         }
 
         #endregion Streaming and replay

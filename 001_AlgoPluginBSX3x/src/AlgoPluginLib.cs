@@ -23,10 +23,9 @@ namespace AlgoPluginBSX3x
         private double _magneticFieldIIR, _angleIIR;
 
         /// <summary>
-        /// This is static but reassigned in every constructor. A second plug-in instance would
-        /// replace the event that the first instance's worker thread waits on.
+        /// Each plug-in instance has its own event, which parks and releases its worker thread.
         /// </summary>
-        private static ManualResetEvent _manualEvent;
+        private ManualResetEvent _manualEvent;
 
         // BSX API wrapper instance
         private ManagedApiWrapper _managedApiWrapper;
@@ -55,7 +54,7 @@ namespace AlgoPluginBSX3x
         private int _accelAsicResolution;
         private int _gyroAsicResolution;
 
-        private bool _isDisposed;
+        private volatile bool _isDisposed;
         private DataSourceType _dataSourceType;
         private int _selectedAccelRange = 2;
         private bool _logSettingsHeader;
@@ -1196,6 +1195,11 @@ namespace AlgoPluginBSX3x
             while (!_isDisposed)
             {
                 _manualEvent.WaitOne();
+                if (_isDisposed)
+                {
+                    break;
+                }
+
                 _dataManager.StreamingDataProcessing();
             }
         }

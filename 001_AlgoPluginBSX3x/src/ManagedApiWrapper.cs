@@ -295,7 +295,7 @@ namespace AlgoPluginBSX3x
                                                                                                             {CORMAGSOFTIRON, "µT"}, {CORMAGSOFTIRONOFFSET, "µT"},
                                                                                                             {CORGYRO, "°/s"}, {FILTERACC, "m/s2"},
                                                                                                             {FILTERMAG, "µT"}, {FILTERGYRO, "°/s"},
-                                                                                                            {ORIENTATIONSENSOR, "°"}, {ROTATIONVECTOR, "Default"},
+                                                                                                            {ORIENTATIONSENSOR, "Deg"}, {ROTATIONVECTOR, "Default"},
                                                                                                             {GRAVITYSENSOR, "m/s2"}, {LINEARACC, "m/s2"},
                                                                                                             {STEPCOUNTER, "Steps"}, {STEPDETECTOR, "Default"},
                                                                                                             {SIGNIFICANTMOTION, "Default"}, {GEOMAGROTATIONVECTOR, "Default"},

@@ -68,11 +68,15 @@ namespace AlgoPluginDataManager
                 _objStreamingSettings.SamplingTime = (ushort)SamplingTime;
                 _objStreamingSettings.SamplingTimeUnits = ESamplingTimeUnit.Seconds;
             }
-            // This only sets the flag, never clears it, so a later call with another mode leaves
-            // an earlier true in place. Keep the condition in step with SendStreamingSettings.
+            // The flag is set for forced and regular mode and cleared for the others. Keep the
+            // condition in step with SendStreamingSettings.
             if (magMode == (byte)MagModeValue.ForceMode || magMode == (byte)MagModeValue.Regular)
             {
                 _objStreamingSettings.IsPrePostOperationRequired = true;
+            }
+            else
+            {
+                _objStreamingSettings.IsPrePostOperationRequired = false;
             }
         }
 

@@ -6,6 +6,7 @@ using AlgoPluginInterface;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Windows.Forms;
 using BSTUtil;
 
@@ -32,6 +33,8 @@ namespace AlgoPluginDataManager
         private DataImportConfiguration _dataImportConfiguration = new DataImportConfiguration();
         //varaible to handle file reading operation
         private StreamReader _fileHandler;
+        //Lock held while _fileHandler is read, rewound, closed or replaced
+        private readonly object _fileHandlerLock = new object();
         //List of sensor holder
         private List<Data<double>> _listOfSensorData ; 
         /// <summary>
@@ -201,8 +204,11 @@ namespace AlgoPluginDataManager
                 if (this._fileHandler != null)
                 {
                     retValue = DataImportConfiguration.FileLoadStatus.NewFileAdded;
-                    this._fileHandler.Close();
-                    this._fileHandler = null;
+                    lock (_fileHandlerLock)
+                    {
+                        this._fileHandler.Close();
+                        this._fileHandler = null;
+                    }
                 }
 
                 this._fileHandler = new StreamReader(config.FilePath);
@@ -219,9 +225,9 @@ namespace AlgoPluginDataManager
                     ReinitializeSettings();
                 }
 
-                // The reader thread is created only once and keeps running across file changes,
-                // reading from whatever _fileHandler holds.
-                if (_fileDataReadThread == null)
+                // The reader thread keeps running across file changes, reading from whatever
+                // _fileHandler holds. It is created again if an exception has ended it.
+                if (_fileDataReadThread == null || !_fileDataReadThread.IsAlive)
                 {
                     CreateThread();
                 }
@@ -237,10 +243,19 @@ namespace AlgoPluginDataManager
         public override void Dispose()
         {
             // Clearing _dataCollectionStarted and setting _modeChanging lets the reader thread
-            // leave both its loops, even before it has reached the end of the file.
+            // leave both its loops, even before it has reached the end of the file. The file is
+            // closed, so its handle is released.
             _dataCollectionStarted = false;
             _modeChanging = true;
-            _fileHandler = null;
+            lock (_fileHandlerLock)
+            {
+                if (_fileHandler != null)
+                {
+                    _fileHandler.Close();
+                }
+
+                _fileHandler = null;
+            }
             _timer.TimerStop();
             _timer.Dispose();
         }
@@ -323,9 +338,12 @@ namespace AlgoPluginDataManager
                     while (!_modeChanging && !_eofReached)
                     {
                         string line = string.Empty;
-                        if (_fileHandler != null)
+                        lock (_fileHandlerLock)
                         {
-                            line = _fileHandler.ReadLine();
+                            if (_fileHandler != null)
+                            {
+                                line = _fileHandler.ReadLine();
+                            }
                         }
                         if (line != null)
                         {
@@ -368,8 +386,8 @@ namespace AlgoPluginDataManager
             }
             catch (Exception e)
             {
-                // Any parse exception (for example a failing double.Parse) ends the reader thread
-                // for good. It is not restarted.
+                // Any parse exception (for example a failing double.Parse) ends the reader thread.
+                // LoadFile starts a new one with the next file.
                 BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo,  "Exception in Algo plugin offline data processing \n" + e.Message);
             }
         }
@@ -696,9 +714,10 @@ namespace AlgoPluginDataManager
                 
                     splitValue = val.Split(_delimiterChars);
                     double[] fVal;
-                    // Parsing follows the current culture. A value that fails to parse throws, and
-                    // that exception ends the reader thread.
-                    fVal = Array.ConvertAll(splitValue, double.Parse);
+                    // The log's decimal point is a dot on every machine, so parsing uses the
+                    // invariant culture. A value that fails to parse throws, and that exception
+                    // ends the reader thread.
+                    fVal = Array.ConvertAll(splitValue, value => double.Parse(value, CultureInfo.InvariantCulture));
                 
                     // Each match has exactly three numbers, because the regex has three
                     // repetitions. This makes indices 0 to 2 always present.
@@ -979,10 +998,10 @@ namespace AlgoPluginDataManager
         {
             if (_fileHandler != null)
             {
-                 // Locks on the reader object while the buffer is discarded and the stream is
-                 // seeked. Without the discard, buffered lines from the old position would still
-                 // be returned.
-                 lock (_fileHandler)
+                 // Holds the reader lock while the buffer is discarded and the stream is seeked.
+                 // Without the discard, buffered lines from the old position would still be
+                 // returned.
+                 lock (_fileHandlerLock)
                 {
                     _fileHandler.DiscardBufferedData();
                     _fileHandler.BaseStream.Seek(0, SeekOrigin.Begin);
