@@ -1,6 +1,6 @@
 // Stand-in for the host application's plug-in interface (AlgoPluginInterface), which is not in the
 // repo and can't be had here. It holds only the types and members the plug-in and the data
-// managers use, built from their calls (see shared/stand-in-surface.md, section 3.1).
+// managers use, built from their calls.
 namespace AlgoPluginInterface
 {
     using System.Collections.Generic;

@@ -14,8 +14,8 @@ using Xunit;
 namespace AlgoPlugin.Tests
 {
     /// <summary>
-    /// One test per job of shared/jobs.md (J1 to J14), each through AlgoPluginLib as a host
-    /// drives it (J14 through the data manager library), asserting on what the job hands back
+    /// One test per job of the plug-in, each through AlgoPluginLib as a host drives it (the RAM
+    /// patch through the data manager library), asserting on what the job hands back
     /// for input the test makes: the board samples of TestSupport and the test's own files.
     /// </summary>
     public class JobTests
@@ -31,10 +31,10 @@ namespace AlgoPlugin.Tests
         #region Starting
 
         /// <summary>
-        /// J1: the plug-in names itself, with the version the fusion library reports (1.0.0.0).
+        /// The plug-in names itself, with the version the fusion library reports (1.0.0.0).
         /// </summary>
         [Fact]
-        public void J1_NameAndDisplayName()
+        public void NameAndDisplayName()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
             {
@@ -44,11 +44,11 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J2: a shuttle with separate accel, mag and gyro chips starts (the gyro answers at its
+        /// A shuttle with separate accel, mag and gyro chips starts (the gyro answers at its
         /// second polled address) and offers the seven three-sensor modes, the last the default.
         /// </summary>
         [Fact]
-        public void J2_SeparateChipShuttleStarts()
+        public void SeparateChipShuttleStarts()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.Sensor, plugin =>
             {
@@ -58,13 +58,13 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J3: a BMI shuttle starts with its sensors' modes and streams the BMI chip's samples:
+        /// A BMI shuttle starts with its sensors' modes and streams the BMI chip's samples:
         /// 0x18 (I2C polled, accel and gyro) and 0xD8 (fixed address, integrated mag).
         /// </summary>
         [Theory]
         [InlineData("0x18", false)]
         [InlineData("0xD8", true)]
-        public void J3_BmiShuttleStarts(string shuttleId, bool withMag)
+        public void BmiShuttleStarts(string shuttleId, bool withMag)
         {
             TestSupport.WithPlugin(shuttleId, DataSourceType.Sensor, plugin =>
             {
@@ -86,11 +86,11 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J4: a logged file loads, a second one replaces it (its sensors set the modes), and a
+        /// A logged file loads, a second one replaces it (its sensors set the modes), and a
         /// file without logged data is refused with a message box.
         /// </summary>
         [Fact]
-        public void J4_ImportLoggedFiles()
+        public void ImportLoggedFiles()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
             {
@@ -117,11 +117,11 @@ namespace AlgoPlugin.Tests
         #region Modes and virtual sensors
 
         /// <summary>
-        /// J5: each mode sets its rate, and the library runs the mode: in IMU the mag the board
+        /// Each mode sets its rate, and the library runs the mode: in IMU the mag the board
         /// streams is not taken (Raw-Mag stays 0) while the gyro is.
         /// </summary>
         [Fact]
-        public void J5_ChooseMode()
+        public void ChooseMode()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.Sensor, plugin =>
             {
@@ -143,12 +143,12 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J6: the virtual sensor tables a host browses: sensors per mode, units, default units,
+        /// The virtual sensor tables a host browses: sensors per mode, units, default units,
         /// axes, channel counts and plotter ranges, the E-Compass accel range scaled by the accel
         /// range set.
         /// </summary>
         [Fact]
-        public void J6_BrowseVirtualSensors()
+        public void BrowseVirtualSensors()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
             {
@@ -183,12 +183,12 @@ namespace AlgoPlugin.Tests
         #region Streaming and replay
 
         /// <summary>
-        /// J7: live streaming hands each selected virtual sensor the board's samples in the
+        /// Live streaming hands each selected virtual sensor the board's samples in the
         /// selected unit, and raises the calibration (with the gyro in dps) and orientation events;
         /// the corrected-data event's field is the field magnitude smoothed across the samples.
         /// </summary>
         [Fact]
-        public void J7_StreamLiveData()
+        public void StreamLiveData()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.Sensor, plugin =>
             {
@@ -256,13 +256,13 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J8: a logged file (accel in m/s2, mag and gyro raw) replays row by row, each accel
+        /// A logged file (accel in m/s2, mag and gyro raw) replays row by row, each accel
         /// converted to raw counts and back by the library, and at its end the plug-in asks the
         /// host to stop. The dot decimals parse the same where the culture's separator is a comma,
         /// and the file replays again after a file with an unreadable number was loaded.
         /// </summary>
         [Fact]
-        public void J8_ReplayLoggedData()
+        public void ReplayLoggedData()
         {
             try
             {
@@ -313,12 +313,12 @@ namespace AlgoPlugin.Tests
         #region Settings, logging and tuning
 
         /// <summary>
-        /// J9: accel settings set the rate the host shows, the library's accel range and (accel in
+        /// Accel settings set the rate the host shows, the library's accel range and (accel in
         /// normal mode, mag on) the compass mode, which leaves the gyro out; mag settings set the
         /// rate too.
         /// </summary>
         [Fact]
-        public void J9_ChangeSensorSettings()
+        public void ChangeSensorSettings()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.Sensor, plugin =>
             {
@@ -344,11 +344,11 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J10: a session log holds the mode header, one row per library call timed from the start
+        /// A session log holds the mode header, one row per library call timed from the start
         /// time at the calling rate (10 ms) with the raw accel in m/s2, and the footer on stop.
         /// </summary>
         [Fact]
-        public void J10_LogProcessedData()
+        public void LogProcessedData()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
             {
@@ -380,12 +380,12 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J11: the tuning setters reach the library (the magnetic filter sets the filtered accel's
+        /// The tuning setters reach the library (the magnetic filter sets the filtered accel's
         /// step response) and the log's settings header; the reset brings the defaults back; all
         /// features are supported.
         /// </summary>
         [Fact]
-        public void J11_TuneFusion()
+        public void TuneFusion()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin =>
             {
@@ -416,12 +416,12 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J12: the soft iron matrix set is the one read back and the one the library applies to
+        /// The soft iron matrix set is the one read back and the one the library applies to
         /// the mag; flip angles round-trip; a calibration reset brings the accel accuracy the
         /// still board has built up back to 0.
         /// </summary>
         [Fact]
-        public void J12_CalibrationAndGestures()
+        public void CalibrationAndGestures()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.Sensor, plugin =>
             {
@@ -459,11 +459,11 @@ namespace AlgoPlugin.Tests
         #region Shutting down and RAM patch
 
         /// <summary>
-        /// J13: the plug-in reports its data source; after DisposePlugin no more data comes,
+        /// The plug-in reports its data source; after DisposePlugin no more data comes,
         /// although the board was left streaming.
         /// </summary>
         [Fact]
-        public void J13_ShutDown()
+        public void ShutDown()
         {
             TestSupport.WithPlugin("0x46", DataSourceType.File, plugin => Assert.Equal(DataSourceType.File, plugin.GetDataSourceType()));
             IAlgoPlugin live = TestSupport.CreatePlugin("0x46", DataSourceType.Sensor);
@@ -483,12 +483,12 @@ namespace AlgoPlugin.Tests
         }
 
         /// <summary>
-        /// J14: LoadRAMFiles writes the RAM file to the IMU-fusion board's BMI chip in 32-byte
+        /// LoadRAMFiles writes the RAM file to the IMU-fusion board's BMI chip in 32-byte
         /// chunks, each at its word address, and enables the RAM after: the chip holds the last
         /// chunk and its address.
         /// </summary>
         [Fact]
-        public void J14_LoadRamPatch()
+        public void LoadRamPatch()
         {
             byte[] patch = Enumerable.Range(0, 8192).Select(i => (byte)((i * 7) + 3)).ToArray();
             string file = Path.Combine(TestSupport.Folder, "patch.bin");
