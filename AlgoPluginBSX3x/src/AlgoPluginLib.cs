@@ -317,8 +317,7 @@ namespace AlgoPluginBSX3x
             {
                 foreach (KeyValuePair<string, Dictionary<string, List<long>>> pair in _managedApiWrapper.DictVirtualSensors[modeName])
                 {
-                    Dictionary<string, List<long>> kScaled = pair.Value;
-                    virtualSensorDetails.Add(pair.Key, new List<string>(kScaled.Keys));
+                    virtualSensorDetails.Add(pair.Key, new List<string>(pair.Value.Keys));
                 }
             }
 
@@ -768,24 +767,24 @@ namespace AlgoPluginBSX3x
             calibStatus.AccelValue = _managedApiWrapper.GetAccelCalibrationAccuracy();
             calibStatus.MagValue = _managedApiWrapper.GetMagCalibrationAccuracy();
             calibStatus.Gyrovalue = _managedApiWrapper.GetGyroCalibrationAccuracy();
-            BaseData<float> fData = new BaseData<float>();
-            _managedApiWrapper.GetRawGyroDataInDps(ref fData);
+            BaseData<float> rawGyroData = new BaseData<float>();
+            _managedApiWrapper.GetRawGyroDataInDps(ref rawGyroData);
             // The event is raised without a null check. If no handler is attached, this throws
             // NullReferenceException on every sample.
-            CalibrationChangedEvent(calibStatus, fData);
+            CalibrationChangedEvent(calibStatus, rawGyroData);
 
             lock (_listStreamingConfig)
             {
                 // _selectedVirtualSensors and _listStreamingConfig are filled together under this
                 // same lock in SetStreamingConfig. That keeps index i of both lists referring to
                 // the same selection.
-                for (int config = 0; config < _listStreamingConfig.Count; config++)
+                for (int i = 0; i < _listStreamingConfig.Count; i++)
                 {
-                    StreamingConfigDetails plot = _listStreamingConfig[config];
+                    StreamingConfigDetails plot = _listStreamingConfig[i];
 
                     // If the same virtual sensor and unit is selected twice,
                     // the data of the earlier selection is reused.
-                    if (config == 1)
+                    if (i == 1)
                     {
                         // Only the first three selections are checked for duplicates. A fourth
                         // selection that duplicates an earlier one is always fetched again from
@@ -799,7 +798,7 @@ namespace AlgoPluginBSX3x
                         }
                     }
 
-                    if (config == 2)
+                    if (i == 2)
                     {
                         if (_selectedVirtualSensors[0].Key == _selectedVirtualSensors[2].Key &&
                             _selectedVirtualSensors[0].Value == _selectedVirtualSensors[2].Value)
@@ -815,9 +814,9 @@ namespace AlgoPluginBSX3x
                         }
                     }
 
-                    ProcessedData dData = new ProcessedData();
-                    dData.isFloatdata = plot.IsFloatData;
-                    dData._dataType = (short)plot.DataType;
+                    ProcessedData processedData = new ProcessedData();
+                    processedData.isFloatdata = plot.IsFloatData;
+                    processedData._dataType = (short)plot.DataType;
 
                     // Exactly one of GetFloatDataFunction, GetDataFunction or GetData64Function is
                     // set by the Add*Details helpers. If the unit matched none of the expected
@@ -826,7 +825,7 @@ namespace AlgoPluginBSX3x
                     {
                         BaseData<float> f = new BaseData<float>();
                         plot.GetFloatDataFunction(ref f);
-                        dData.DataInFloat = f;
+                        processedData.DataInFloat = f;
                     }
                     else
                     {
@@ -837,7 +836,7 @@ namespace AlgoPluginBSX3x
                         {
                             BaseData<short> s = new BaseData<short>();
                             plot.GetDataFunction(ref s);
-                            dData.Data = s;
+                            processedData.Data = s;
                         }
                         // Step count is the only API which outputs the 64bit integer value.
                         // so add the handling when that data is fetched.
@@ -847,18 +846,18 @@ namespace AlgoPluginBSX3x
                             {
                                 BaseData<short> s = new BaseData<short>();
                                 plot.GetDataFunction(ref s);
-                                dData.Data = s;
+                                processedData.Data = s;
                             }
                             else if (plot.GetData64Function != null)
                             {
                                 BaseData<long> l = new BaseData<long>();
                                 plot.GetData64Function(ref l);
-                                dData.Data64 = l;
+                                processedData.Data64 = l;
                             }
                         }
                     }
 
-                    plotterData.Add(dData);
+                    plotterData.Add(processedData);
                 }
             }
 
@@ -883,7 +882,7 @@ namespace AlgoPluginBSX3x
             /*				                 ORIENTATION DATA STATUS UPDATE TO CLIENT          */
             if (OrientationDataStatusEvent != null)
             {
-                OrientationDataStatusEvent((int)_managedApiWrapper.GetOrientationDataStatus());
+                OrientationDataStatusEvent(_managedApiWrapper.GetOrientationDataStatus());
             }
 
             /*				                 HEADING ACCURACY UPDATE TO CLIENT                 */
@@ -945,8 +944,7 @@ namespace AlgoPluginBSX3x
 
         private string GetLibraryVersionString()
         {
-            Version version = _managedApiWrapper.GetLibraryVersion();
-            return version.ToString();
+            return _managedApiWrapper.GetLibraryVersion().ToString();
         }
 
         private void AddAccelVirtualSensorDetails(StreamingConfig config, int index, StreamingConfigDetails details)
@@ -1279,8 +1277,8 @@ namespace AlgoPluginBSX3x
                 configValue = pluginDetails.Descendants("algopluginoffline").Descendants("asic").
                               SelectMany(asicElement => asicElement.Elements("resolution"),
                               (asicElement, resElement) => new { asicElement, resElement }).
-                              Where(z => z.asicElement.Attribute("type").Value == asicType && z.resElement.Attribute("value").Value == resolution).
-                              Select(z => z.resElement);
+                              Where(pair => pair.asicElement.Attribute("type").Value == asicType && pair.resElement.Attribute("value").Value == resolution).
+                              Select(pair => pair.resElement);
             }
 
             if (configValue.Count() > 0)
@@ -1313,23 +1311,23 @@ namespace AlgoPluginBSX3x
             double cdx = correctedMag.DataX;
             double cdy = correctedMag.DataY;
             double cdz = correctedMag.DataZ;
-            double dotProduct, angle, magfield_f, dotAngle;
+            double dotProduct, angle;
             double magMagnitude;
 
             // Dot product of two input vectors = x1*x2 + y1*y2 + z1*z2
 
-            double magNormalized = Math.Sqrt(correctedMag.DataX * correctedMag.DataX + correctedMag.DataY * correctedMag.DataY + correctedMag.DataZ * correctedMag.DataZ);
+            double magLength = Math.Sqrt(correctedMag.DataX * correctedMag.DataX + correctedMag.DataY * correctedMag.DataY + correctedMag.DataZ * correctedMag.DataZ);
             // Floating-point rounding can push the normalized dot product slightly past ±1, and
             // then Math.Acos returns NaN, which is passed on to the UI.
-            double accelNormalized = Math.Sqrt(correctedAccel.DataX * correctedAccel.DataX + correctedAccel.DataY * correctedAccel.DataY + correctedAccel.DataZ * correctedAccel.DataZ);
+            double accelLength = Math.Sqrt(correctedAccel.DataX * correctedAccel.DataX + correctedAccel.DataY * correctedAccel.DataY + correctedAccel.DataZ * correctedAccel.DataZ);
 
             // A zero-length vector would divide by zero, so in that case the angle is forced to 0.
-            if (((magNormalized != 0) && (accelNormalized != 0)))
+            if (((magLength != 0) && (accelLength != 0)))
             {
                 // This is the cosine of the angle between the corrected accel and mag vectors. For
                 // example, accel (0,0,9.81) and mag (20,0,-40) give -392.4 / (44.72 * 9.81), which
                 // is about -0.894.
-                dotProduct = (correctedAccel.DataX * correctedMag.DataX + correctedAccel.DataY * correctedMag.DataY + correctedAccel.DataZ * correctedMag.DataZ) / (magNormalized * accelNormalized);
+                dotProduct = (correctedAccel.DataX * correctedMag.DataX + correctedAccel.DataY * correctedMag.DataY + correctedAccel.DataZ * correctedMag.DataZ) / (magLength * accelLength);
 
                 // calculate angle between two vectors
                 angle = Math.Acos(dotProduct) - 1.57;
@@ -1339,16 +1337,12 @@ namespace AlgoPluginBSX3x
                 angle = 0;
             }
 
-            // This recomputes the same magnitude as magNormalized, using the cached components.
+            // This recomputes the same magnitude as magLength, using the cached components.
             magMagnitude = Math.Sqrt(cdx * cdx + cdy * cdy + cdz * cdz);
 
-            // Folding function
-            magfield_f = magMagnitude;
-            dotAngle = angle;
-
             // IIR of the field
-            _magneticFieldIIR = IIRCOEFF * _magneticFieldIIR + (1.0 - IIRCOEFF) * magfield_f;
-            _angleIIR = IIRCOEFF * _angleIIR + (1.0 - IIRCOEFF) * dotAngle;
+            _magneticFieldIIR = IIRCOEFF * _magneticFieldIIR + (1.0 - IIRCOEFF) * magMagnitude;
+            _angleIIR = IIRCOEFF * _angleIIR + (1.0 - IIRCOEFF) * angle;
 
             // get all data from SC api and send it to UI for plotting
             CorrectedDataEvent(correctedMag, _magneticFieldIIR, _angleIIR);

@@ -721,34 +721,34 @@ namespace AlgoPluginBSX3x
         {
             // When the holder is not a DataList<long>, the as cast gives null and 0 is written. A
             // missing step count therefore looks the same as zero steps.
-            DataList<long> StepCounter = _stepCounter as DataList<long>;
-            ulong _stepCounterData = 0;
-            if (StepCounter != null)
+            DataList<long> stepCounterList = _stepCounter as DataList<long>;
+            ulong stepCount = 0;
+            if (stepCounterList != null)
             {
                 // Only element 0 is logged. The cast to ulong turns a negative count into a very
                 // large number.
-                _stepCounterData = (ulong)StepCounter.GetData(0);
+                stepCount = (ulong)stepCounterList.GetData(0);
             }
             // The "{0:F4}" format gives the integer four decimals, so a count of 12 is written as
             // "12.0000".
-            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, _stepCounterData) + _separator);
+            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, stepCount) + _separator);
 
-            DataList<short> _stepdetectionstatus = _stepDetectionStatus as DataList<short>;
-            short _stepdetectionstatusData = 0;
-            if (_stepdetectionstatus != null)
+            DataList<short> stepDetectionList = _stepDetectionStatus as DataList<short>;
+            short stepDetectionValue = 0;
+            if (stepDetectionList != null)
             {
                 // A missing or non-list status is written as 0.0000.
-                _stepdetectionstatusData = _stepdetectionstatus.GetData(0);
+                stepDetectionValue = stepDetectionList.GetData(0);
             }
-            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, _stepdetectionstatusData) + _separator);
+            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, stepDetectionValue) + _separator);
 
-            DataList<short> _significantmotiondetectionstatus = _significantMotionDetectionStatus as DataList<short>;
-            short _signmotiondetectionstatusData = 0;
-            if (_significantmotiondetectionstatus != null)
+            DataList<short> significantMotionList = _significantMotionDetectionStatus as DataList<short>;
+            short significantMotionValue = 0;
+            if (significantMotionList != null)
             {
-                _signmotiondetectionstatusData = _significantmotiondetectionstatus.GetData(0);
+                significantMotionValue = significantMotionList.GetData(0);
             }
-            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, _signmotiondetectionstatusData) + _separator);
+            _datalogText.Append(string.Format(CultureInfo.InvariantCulture, _decimalFormat, significantMotionValue) + _separator);
         }
 
         ///
@@ -910,9 +910,8 @@ namespace AlgoPluginBSX3x
             this.GetMagVirtualSensorData();
             this.GetOrientationQuaternionRotationData();
             this.GetAndroidKitkatVirtualSensorsData();
-            // The accuracy is truncated to a byte. Values above 255 would wrap.
-            this._accelCalibAccuracy = (byte)this._managedApiWrapper.GetAccelCalibrationAccuracy();
-            this._magCalibAccuracy = (byte)this._managedApiWrapper.GetMagCalibrationAccuracy();
+            this._accelCalibAccuracy = this._managedApiWrapper.GetAccelCalibrationAccuracy();
+            this._magCalibAccuracy = this._managedApiWrapper.GetMagCalibrationAccuracy();
             this.DumpEcompassData();
         }
 
@@ -928,8 +927,8 @@ namespace AlgoPluginBSX3x
             this._managedApiWrapper.GetCorrecGyroDataInDps(ref _correctedGyroData);
             this.GetOrientationQuaternionRotationData();
             this.GetAndroidKitkatVirtualSensorsData();
-            this._accelCalibAccuracy = (byte)this._managedApiWrapper.GetAccelCalibrationAccuracy();
-            this._magCalibAccuracy = (byte)this._managedApiWrapper.GetMagCalibrationAccuracy();
+            this._accelCalibAccuracy = this._managedApiWrapper.GetAccelCalibrationAccuracy();
+            this._magCalibAccuracy = this._managedApiWrapper.GetMagCalibrationAccuracy();
             this.DumpM4GData();
         }
 
@@ -943,8 +942,8 @@ namespace AlgoPluginBSX3x
             this.GetOrientationQuaternionRotationData();
             this.GetAndroidKitkatVirtualSensorsData();
             // The mag accuracy is not refreshed here because IMU rows do not write it.
-            this._accelCalibAccuracy = (byte)this._managedApiWrapper.GetAccelCalibrationAccuracy();
-            this._gyroCalibAccuracy = (byte)this._managedApiWrapper.GetGyroCalibrationAccuracy();
+            this._accelCalibAccuracy = this._managedApiWrapper.GetAccelCalibrationAccuracy();
+            this._gyroCalibAccuracy = this._managedApiWrapper.GetGyroCalibrationAccuracy();
             this.DumpIMUData();
         }
 
@@ -960,9 +959,9 @@ namespace AlgoPluginBSX3x
             this.GetGyroVirtualSensorData();
             this.GetOrientationQuaternionRotationData();
             this.GetAndroidKitkatVirtualSensorsData();            
-            this._accelCalibAccuracy = (byte)this._managedApiWrapper.GetAccelCalibrationAccuracy();
-            this._magCalibAccuracy = (byte)this._managedApiWrapper.GetMagCalibrationAccuracy();
-            this._gyroCalibAccuracy = (byte)this._managedApiWrapper.GetGyroCalibrationAccuracy();
+            this._accelCalibAccuracy = this._managedApiWrapper.GetAccelCalibrationAccuracy();
+            this._magCalibAccuracy = this._managedApiWrapper.GetMagCalibrationAccuracy();
+            this._gyroCalibAccuracy = this._managedApiWrapper.GetGyroCalibrationAccuracy();
             this.DumpNDOFData();            
         }	
     }

@@ -214,8 +214,7 @@ namespace AlgoPluginBSX3x
                     // Throws KeyNotFoundException unless SupportedAsics is one of the three
                     // registered combinations (3, 5 or 7). The result is cached, so ResetModes
                     // must be called after SupportedAsics changes.
-                    string[] modeArray = _sensorAndSupportingModes[SupportedAsics];
-                    _modesList = new List<string>(modeArray);
+                    _modesList = new List<string>(_sensorAndSupportingModes[SupportedAsics]);
                 }
 
                 return _modesList;
@@ -685,29 +684,29 @@ namespace AlgoPluginBSX3x
         /// <param name="gyroConfig">Configuration values for asic3</param>
         public unsafe void InitializeBSXLibrary(byte[] accelConfig, byte[] magConfig, byte[] gyroConfig, string bsxMode)
         {
-            BsxDataStructures.InitParam _objInitParam = new BsxDataStructures.InitParam();
+            BsxDataStructures.InitParam initParam = new BsxDataStructures.InitParam();
             // The arrays stay pinned only inside this block, so the library must receive and use
             // the pointers before it ends. A null array yields a null pointer here. bsxMode must
             // already be a key in _configValuesForModes, or KeyNotFoundException is thrown before
             // the library is called.
             fixed (byte* accelConfigPtr = accelConfig, magConfigPtr = magConfig, gyroConfigPtr = gyroConfig, usrCaseConfigPtr = _configValuesForModes[bsxMode])
             {
-                _objInitParam.accelspec = accelConfigPtr;
-                _objInitParam.magspec = magConfigPtr;
-                _objInitParam.gyrospec = gyroConfigPtr;
-                _objInitParam.usecase = usrCaseConfigPtr;
-                _objUnManagedLib.BsxInit(&_objInitParam);
+                initParam.accelspec = accelConfigPtr;
+                initParam.magspec = magConfigPtr;
+                initParam.gyrospec = gyroConfigPtr;
+                initParam.usecase = usrCaseConfigPtr;
+                _objUnManagedLib.BsxInit(&initParam);
                 // A status of 0 is only written to the trace log; initialisation carries on and
                 // nothing is thrown.
-                if (_objInitParam.accelspec_status == 0)
+                if (initParam.accelspec_status == 0)
                 {
                     BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Accel config values \n");
                 }
-                if (_objInitParam.magspec_status == 0)
+                if (initParam.magspec_status == 0)
                 {
                     BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Mag config values \n");
                 }
-                if (_objInitParam.gyrospec_status == 0)
+                if (initParam.gyrospec_status == 0)
                 {
                     BSTTraceLog.WriteLineIf(BSTTraceLog.Sm_TraceLevelSwitch.TraceInfo, "Wrong config values for Gyro config values \n");
                 }
@@ -723,9 +722,7 @@ namespace AlgoPluginBSX3x
             BsxDataStructures.LibraryVersion bsxVersion = new BsxDataStructures.LibraryVersion();
             _objUnManagedLib.GetBsxVersion(&bsxVersion);
             
-            Version version = new Version(bsxVersion.Major, bsxVersion.Minor, bsxVersion.MajorbugFix, bsxVersion.MinorbugFix);
-            
-            return version;
+            return new Version(bsxVersion.Major, bsxVersion.Minor, bsxVersion.MajorbugFix, bsxVersion.MinorbugFix);
         }
 
         /// <summary>
@@ -1488,7 +1485,7 @@ namespace AlgoPluginBSX3x
              _objUnManagedLib.GetStepDetectionStatus(&tempStatus);
              DataList<short> detectStatus = new DataList<short>();
              // The status byte always fits in a short, so this widening loses nothing.
-             detectStatus.AddData((short)tempStatus);
+             detectStatus.AddData(tempStatus);
              stepDetectionStatus = detectStatus;
         }
 
@@ -1517,14 +1514,14 @@ namespace AlgoPluginBSX3x
         /// Retrives Significant motion detection data
         /// </summary>
         /// <returns>Significant motion detection data</returns>
-        public unsafe void GetSignificantMotionDetectionStatus(ref BaseData<short> stepDetectionStatus)
+        public unsafe void GetSignificantMotionDetectionStatus(ref BaseData<short> significantMotionStatus)
         {
             UInt16 tempStatus = 0;
             _objUnManagedLib.GetSignificantmotionDetectionStatus(&tempStatus);
             DataList<short> status = new DataList<short>();
             // A status above 32767 would come out negative after the unchecked cast to short.
             status.AddData((short)tempStatus);
-            stepDetectionStatus = status;
+            significantMotionStatus = status;
         }
 
         /// <summary>

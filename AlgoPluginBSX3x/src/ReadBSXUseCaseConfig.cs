@@ -58,34 +58,32 @@ namespace AlgoPluginBSX3x
         private void ReadBsxModeConfigValues()
         {
             var document = _objUseCaseConfig.Elements();
-            XElement asicElement;
+            XElement modeElement;
             foreach (var mode in _bsxModes)
             {
                 // ElementAt(0) throws if the file has no BSXModes element for this mode, so every
                 // listed mode must be present; extra elements with the same name after the first
                 // are ignored.
-                asicElement = GetConfigElements(mode, document).ElementAt(0);
-                GetConfigModeValues(mode, asicElement);
+                modeElement = GetConfigElements(mode, document).ElementAt(0);
+                GetConfigModeValues(mode, modeElement);
             }
         }
         private IEnumerable<XElement> GetConfigElements(string modeName, IEnumerable<XElement> configElement)
         {
            // A BSXModes element without a name attribute makes Attribute return null and throws
            // here.
-           return configElement.Descendants("BSXModes").Where(asicEle =>
-                    asicEle.Attribute("name").Value == modeName);
+           return configElement.Descendants("BSXModes").Where(modeElement =>
+                    modeElement.Attribute("name").Value == modeName);
         }
 
-        private void GetConfigModeValues(string modeName, XElement mode)
+        private void GetConfigModeValues(string modeName, XElement modeElement)
         {
             string stringConfigArray = string.Empty;
-            byte[] byteConfigArray = null;
-            stringConfigArray = mode.Value.Trim('\n');
-            stringConfigArray = mode.Value.Trim().ToString();
-            byteConfigArray = ConvertStringToByteArray(stringConfigArray, ',');
+            stringConfigArray = modeElement.Value.Trim('\n');
+            stringConfigArray = modeElement.Value.Trim();
             // Add throws on a duplicate key, so building the table twice on one instance would
             // fail.
-            _configValuesforModes.Add((Convert.ToString(modeName)), byteConfigArray);
+            _configValuesforModes.Add(modeName, ConvertStringToByteArray(stringConfigArray, ','));
         }
         public byte[] ConvertStringToByteArray(string valueFromXml, char delimiter)
         {
