@@ -22,13 +22,13 @@ namespace AlgoPluginDataManager
             // The register count, status register count and interrupt count add up to the bytes
             // read per sample. The byte cast wraps silently above 255. This must run before
             // CalculateSamplingTime, which uses the result.
-            NumberOfSamples = (byte)(_streamingSettings.SensorDetails.AccelCount + _streamingSettings.SensorDetails.StatusRegisterCount + _streamingSettings.SensorDetails.NoofInterrupts);
+            NumberOfBytes = (byte)(_streamingSettings.SensorDetails.AccelCount + _streamingSettings.SensorDetails.StatusRegisterCount + _streamingSettings.SensorDetails.NoofInterrupts);
             _streamingSettings.SensorID = _objAsic.SensorID;
             _streamingSettings.SensorCommandSize = 13;
             _streamingSettings.SensorInterface = ESensorAndChipSelect.I2C;
             _streamingSettings.AnalogSwitchState = _objAsic.AnalogSwitchState;
             _streamingSettings.DeviceAddress = _objAsic.I2CAddress;
-            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfSamples, (byte)_streamingSettings.AnalogSwitchState
+            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfBytes, (byte)_streamingSettings.AnalogSwitchState
                 , ESensorInterface.I2C);
             // Below one second the time is sent in milliseconds so the ushort cast does not
             // truncate it to zero; 0.0125 s becomes 12 ms. At one second or more the fraction is
@@ -51,7 +51,7 @@ namespace AlgoPluginDataManager
         }
         public override void StreamingDataProcessing(byte[] packetData)
         {
-            _objAsic.AssignData(packetData, (byte)StartingPosition, NumberOfSamples);
+            _objAsic.AssignData(packetData, StartingPosition, NumberOfBytes);
         }
     }
 }

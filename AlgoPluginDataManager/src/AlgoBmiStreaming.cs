@@ -69,7 +69,7 @@ namespace AlgoPluginDataManager
 
         public override void StreamingDataProcessing(byte[] packetData)
         {
-            _bmiAsic.AssignData(packetData, _dataStartingPosition, NumberOfSamples);
+            _bmiAsic.AssignData(packetData, _dataStartingPosition, NumberOfBytes);
         }
 
         /// <summary>

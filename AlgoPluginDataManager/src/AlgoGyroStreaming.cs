@@ -21,14 +21,14 @@ namespace AlgoPluginDataManager
             _objStreamingSettings.SensorDetails.AccelCount = 6;
             // The six data registers plus status and interrupt counts give the bytes per sample.
             // The byte cast wraps above 255, and the sum must be set before CalculateSamplingTime
-            // reads NumberOfSamples.
-            NumberOfSamples = (byte)(_objStreamingSettings.SensorDetails.AccelCount + _objStreamingSettings.SensorDetails.StatusRegisterCount + _objStreamingSettings.SensorDetails.NoofInterrupts);
+            // reads NumberOfBytes.
+            NumberOfBytes = (byte)(_objStreamingSettings.SensorDetails.AccelCount + _objStreamingSettings.SensorDetails.StatusRegisterCount + _objStreamingSettings.SensorDetails.NoofInterrupts);
             _objStreamingSettings.SensorID = _objAsic.SensorID;
             _objStreamingSettings.SensorCommandSize = 13;
             _objStreamingSettings.SensorInterface = ESensorAndChipSelect.I2C;
             _objStreamingSettings.AnalogSwitchState = _objAsic.AnalogSwitchState;
             _objStreamingSettings.DeviceAddress = _objAsic.I2CAddress;
-            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfSamples, (byte)_objStreamingSettings.AnalogSwitchState
+            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfBytes, (byte)_objStreamingSettings.AnalogSwitchState
                 , ESensorInterface.I2C);
             // Sub-second times are sent in milliseconds so the ushort cast keeps them, e.g. 0.02 s
             // becomes 20. At one second or more whole seconds are sent and the fraction is lost.
@@ -52,7 +52,7 @@ namespace AlgoPluginDataManager
 
         public override void StreamingDataProcessing(byte[] packetData)
         {
-            _objAsic.AssignData(packetData, (byte)StartingPosition, NumberOfSamples);
+            _objAsic.AssignData(packetData, StartingPosition, NumberOfBytes);
         }
     }
 }

@@ -50,13 +50,13 @@ namespace AlgoPluginDataManager
             _objStreamingSettings.SensorDetails.MagCount = 9;
             // Nine registers plus status and interrupt counts form the bytes per sample; the byte
             // cast wraps above 255.
-            NumberOfSamples = (byte)(_objStreamingSettings.SensorDetails.MagCount + _objStreamingSettings.SensorDetails.StatusRegisterCount + _objStreamingSettings.SensorDetails.NoofInterrupts);
+            NumberOfBytes = (byte)(_objStreamingSettings.SensorDetails.MagCount + _objStreamingSettings.SensorDetails.StatusRegisterCount + _objStreamingSettings.SensorDetails.NoofInterrupts);
             _objStreamingSettings.SensorID = _objAsic.SensorID;
             _objStreamingSettings.SensorCommandSize = 13;
             _objStreamingSettings.SensorInterface = ESensorAndChipSelect.I2C;
             _objStreamingSettings.AnalogSwitchState = _objAsic.AnalogSwitchState;
             _objStreamingSettings.DeviceAddress = _objAsic.I2CAddress;
-            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfSamples, (byte)_objStreamingSettings.AnalogSwitchState
+            SamplingTime = CalculateSamplingTime(SamplingRate, NumberOfBytes, (byte)_objStreamingSettings.AnalogSwitchState
                 , ESensorInterface.I2C);
             if (SamplingTime < 1.0)
             {
@@ -82,7 +82,7 @@ namespace AlgoPluginDataManager
 
         public override void StreamingDataProcessing(byte[] packetData)
         {
-            _objAsic.AssignData(packetData, (byte)StartingPosition, NumberOfSamples);
+            _objAsic.AssignData(packetData, StartingPosition, NumberOfBytes);
         }
 
         public override void SendStreamingSettings(byte magMode)

@@ -20,7 +20,7 @@ namespace AlgoPluginDataManager
     public class BMISensorManager : SensorManagerBase
     {
         //BMI160 (Supported Asic) object
-        private string sid = string.Empty;
+        private string _shuttleId = string.Empty;
         private BmiAsic _objBmi;
         private bool _integratedMag = false;
         private bool _isMagAsicOutsideSensor = false;
@@ -73,9 +73,9 @@ namespace AlgoPluginDataManager
                 _objMag.TransmitCommand = false;
             }
 
-            // Only features 22 and 34 carry register data. Other packets just toggle
-            // TransmitCommand.
-            if (feature == 22 || feature == 34)
+            // Only GET_COMMAND and GETREPLYSENSORRESULT packets carry register data. Other packets
+            // just toggle TransmitCommand.
+            if (feature == (byte)ECommand.GET_COMMAND || feature == (byte)ECommand.GETREPLYSENSORRESULT)
             {
                 if (sensorId == _objBmi.SensorID)
                 {
@@ -175,7 +175,7 @@ namespace AlgoPluginDataManager
             }
             else
             {
-                 sid = shuttleID;
+                 _shuttleId = shuttleID;
 
                  DefaultLoadSettingsForIMUFusion();
             }
@@ -200,7 +200,7 @@ namespace AlgoPluginDataManager
 
         public override void ModeSettings(byte mode)
         {
-            if (sid != "0x1B8")
+            if (_shuttleId != "0x1B8")
             {
                 // Reset uses the previous mode before _mode is overwritten. The IMU-fusion shuttle
                 // skips this reset.
@@ -319,7 +319,7 @@ namespace AlgoPluginDataManager
                 if(_objMag!=null)
                     _objBmi.InitMagTrimVariables();
 
-                if (sid != "0x1B8")
+                if (_shuttleId != "0x1B8")
                 {
                     StreamingSettings();
                 }
@@ -358,12 +358,12 @@ namespace AlgoPluginDataManager
             int sampleCount = 0;
             // The list count is taken once, before the loop. A mode change during processing is
             // not seen until the next call.
-            int strCnt = _objActiveStreamingList.Count;
+            int streamCount = _objActiveStreamingList.Count;
             byte[] buffer = null;
 
             byte algoStatusByte = 0;
 
-            if (sid != "0x1B8")
+            if (_shuttleId != "0x1B8")
             {
                 // The status byte passed to CheckStatusByte depends on the shuttle: 27 for the
                 // IMU-fusion shuttle 0x1B8, 10 for all others.
@@ -391,8 +391,8 @@ namespace AlgoPluginDataManager
                         if (buffer[4] == BMIStreamingDataSendOutside)
                         {
                             _objBmiStreaming.CheckStatusByte(buffer, algoStatusByte);
-                            for (byte stg = 0; stg < strCnt; stg++)
-                                _objActiveStreamingList[stg].StreamingDataProcessing(buffer);
+                            for (byte streamIndex = 0; streamIndex < streamCount; streamIndex++)
+                                _objActiveStreamingList[streamIndex].StreamingDataProcessing(buffer);
                         }
 
                         // The count only goes down for non-null buffers. If reads keep returning
@@ -401,9 +401,9 @@ namespace AlgoPluginDataManager
                     }
 
                     Data<int> accelData = new Data<int>();
-                    accelData.DataX = (int)_objBmi.AccelXvalue;
-                    accelData.DataY = (int)_objBmi.AccelYvalue;
-                    accelData.DataZ = (int)_objBmi.AccelZvalue;
+                    accelData.DataX = _objBmi.AccelXvalue;
+                    accelData.DataY = _objBmi.AccelYvalue;
+                    accelData.DataZ = _objBmi.AccelZvalue;
                     RawData.SetData(ACCEL, accelData);
 
                     // Mag data is only published when the magnetometer bit is set in
@@ -460,9 +460,9 @@ namespace AlgoPluginDataManager
                     }
 
                     Data<int> gyroData = new Data<int>();
-                    gyroData.DataX = (int)_objBmi.GyroXvalue;
-                    gyroData.DataY = (int)_objBmi.GyroYvalue;
-                    gyroData.DataZ = (int)_objBmi.GyroZvalue;
+                    gyroData.DataX = _objBmi.GyroXvalue;
+                    gyroData.DataY = _objBmi.GyroYvalue;
+                    gyroData.DataZ = _objBmi.GyroZvalue;
                     RawData.SetData(GYRO, gyroData);
 
                     switch (_mode)
@@ -613,10 +613,10 @@ namespace AlgoPluginDataManager
 
                     if (_integratedMag)
                     {
-                        CSensorGeneralSettings.SetMultiIOConfig(MultioIOMASKS.MultiIO_6, (ushort)0, (ushort)0);
+                        CSensorGeneralSettings.SetMultiIOConfig(MultioIOMASKS.MultiIO_6, 0, 0);
                         CSensorGeneralSettings.SetAsw(EONOFF.ON, AswMultiIO.MuliIO_6);
 
-                        CSensorGeneralSettings.SetMultiIOConfig(MultioIOMASKS.MultiIO_7, (ushort)0, (ushort)0);
+                        CSensorGeneralSettings.SetMultiIOConfig(MultioIOMASKS.MultiIO_7, 0, 0);
                         CSensorGeneralSettings.SetAsw(EONOFF.ON, AswMultiIO.MuliIO_7);
                     }
                     // Fixed waits after bus setup: 100 ms for I2C and 500 ms for SPI.
@@ -882,9 +882,9 @@ namespace AlgoPluginDataManager
 
         private void ResetSensorSettings(byte previousMode)
         {
-            // Defaults are only restored when the previous mode was 0. Other modes leave the
+            // Defaults are only restored when the previous mode was ACCMode. Other modes leave the
             // sensors as they are.
-            if (previousMode == 0)
+            if (previousMode == (byte)ModeType.ACCMode)
             {
                 if (_objBmi != null)
                     if (_objBmi.AccelMode != 1)
@@ -1028,26 +1028,26 @@ namespace AlgoPluginDataManager
             datasetting.TimeStamp = TimeStampRequirement.TimeStampDisable;
             datasetting.StreamDetails = new List<ChunkDataSettingdetails>();
 
-            ChunkDataSettingdetails tempStrmLogSett,tempStrmLogSett1; tempStrmLogSett = new ChunkDataSettingdetails(); tempStrmLogSett1 = new ChunkDataSettingdetails();
-            tempStrmLogSett.DataRegisterStartAddress = 0x0C;
+            ChunkDataSettingdetails firstChunk,secondChunk; firstChunk = new ChunkDataSettingdetails(); secondChunk = new ChunkDataSettingdetails();
+            firstChunk.DataRegisterStartAddress = 0x0C;
 
-            tempStrmLogSett1.DataRegisterStartAddress = 0x1D;
+            secondChunk.DataRegisterStartAddress = 0x1D;
             // SPI reads one byte more per block than I2C: 16 and 2 bytes against 15 and 1.
             if (_objBmi.SelectedSensorInterface == ESensorInterface.SPI)
             {
                 datasetting.SensorInterface = ESensorInterfaceCS.SensorInterface_1;
-                tempStrmLogSett.NoofDataRegisters = (byte)16;
-                tempStrmLogSett1.NoofDataRegisters = (byte)2;
+                firstChunk.NoofDataRegisters = 16;
+                secondChunk.NoofDataRegisters = 2;
             }
             else
             {
                 datasetting.SensorInterface = ESensorInterfaceCS.I2CSelect;
                 datasetting.DeviceAddress = CAALX31.DeviceAddress;
-                tempStrmLogSett.NoofDataRegisters = (byte)15;
-                tempStrmLogSett1.NoofDataRegisters = (byte)1;
+                firstChunk.NoofDataRegisters = 15;
+                secondChunk.NoofDataRegisters = 1;
             }
-            datasetting.StreamDetails.Add(tempStrmLogSett);
-            datasetting.StreamDetails.Add(tempStrmLogSett1);
+            datasetting.StreamDetails.Add(firstChunk);
+            datasetting.StreamDetails.Add(secondChunk);
 
 
             datasetting.DataReadyLine = MultiIO.MultiIO_6;
@@ -1071,16 +1071,16 @@ namespace AlgoPluginDataManager
             datasetting.TimeStamp = TimeStampRequirement.TimeStampDisable;
             datasetting.StreamDetails = new List<ChunkDataSettingdetails>();
 
-            ChunkDataSettingdetails tempStrmLogSett; tempStrmLogSett = new ChunkDataSettingdetails();
-            tempStrmLogSett.DataRegisterStartAddress = 0x1C;
+            ChunkDataSettingdetails chunk; chunk = new ChunkDataSettingdetails();
+            chunk.DataRegisterStartAddress = 0x1C;
 
             if (_objBmi.SelectedSensorInterface == ESensorInterface.SPI)
             {
 
                 datasetting.SensorInterface = ESensorInterfaceCS.SensorInterface_1;
-                tempStrmLogSett.NoofDataRegisters = (byte)2;
+                chunk.NoofDataRegisters = 2;
             }
-            datasetting.StreamDetails.Add(tempStrmLogSett);
+            datasetting.StreamDetails.Add(chunk);
 
 
             datasetting.DataReadyLine = MultiIO.MultiIO_7;

@@ -456,7 +456,7 @@ namespace AlgoPluginDataManager
 
             // The tick grows by one calling period per call. An int of milliseconds wraps only
             // after about 24 days of continuous streaming.
-            Tick = Tick + (int)this.LibraryCallingRate;
+            Tick = Tick + this.LibraryCallingRate;
 
             AlgoPluginLibObj.SendRawData(RawData, Tick);
 

@@ -411,7 +411,7 @@ namespace AlgoPluginDataManager
         {
             // The file is rewound first, so that no line read before the reset lands in the new
             // queues.
-            EndOfStream();
+            RewindFile();
             // The queues are replaced rather than drained. This discards any samples still waiting
             // from the previous pass.
             _accelDataQueue = new ConcurrentQueue<Data<double>>();
@@ -994,7 +994,7 @@ namespace AlgoPluginDataManager
         }
         /// <summary> This function sets the file handler back to the beginning of the file
         ///</summary>
-        private void EndOfStream()
+        private void RewindFile()
         {
             if (_fileHandler != null)
             {

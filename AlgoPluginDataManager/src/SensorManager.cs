@@ -252,8 +252,7 @@ namespace AlgoPluginDataManager
             }
             if (bandwidth > -1)
             {
-                AccelAsic.BW bandwidthValue = (AccelAsic.BW)bandwidth;
-                _objAccel.SetBandwidth(bandwidthValue);
+                _objAccel.SetBandwidth((AccelAsic.BW)bandwidth);
             }
             if (range > -1)
             {
@@ -346,19 +345,19 @@ namespace AlgoPluginDataManager
             int libMode = 0;
             if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
             {
-                libMode = 0;
+                libMode = (int)BsxWorkingModeValues.SLEEP;
             }
             else if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
             {
-                libMode = 98308;
+                libMode = (int)BsxWorkingModeValues.MAGONLY;
             }
             else if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() != MagAsic.SensorMode.SLEEP)
             {
-                libMode = 98373;
+                libMode = (int)BsxWorkingModeValues.COMPASS;
             }
             else if (_objAccel.AccelMode == AccelAsic.BasicAccelModes.NORMAL_MODE && _objMag.GetMagPowerMode() == MagAsic.SensorMode.SLEEP)
             {
-                libMode = 0x1;
+                libMode = (int)BsxWorkingModeValues.ACCONLY;
             }
             return libMode;
         }
@@ -407,9 +406,9 @@ namespace AlgoPluginDataManager
 
                     AlgoPluginInterface.Data<int> accelData = new AlgoPluginInterface.Data<int>();
 
-                    accelData.DataX = (int)_objAccel.Xvalue;
-                    accelData.DataY = (int)_objAccel.Yvalue;
-                    accelData.DataZ = (int)_objAccel.Zvalue;
+                    accelData.DataX = _objAccel.Xvalue;
+                    accelData.DataY = _objAccel.Yvalue;
+                    accelData.DataZ = _objAccel.Zvalue;
 
                     RawData.SetData(ACCEL, accelData);
                     if ((SupportedAsics & (byte)AsicList.Magnetometer) == (byte)AsicList.Magnetometer)
@@ -438,9 +437,9 @@ namespace AlgoPluginDataManager
                     {
                         AlgoPluginInterface.Data<int> gyroData = new AlgoPluginInterface.Data<int>();
 
-                        gyroData.DataX = (int)_objGyro.Xvalue;
-                        gyroData.DataY = (int)_objGyro.Yvalue;
-                        gyroData.DataZ = (int)_objGyro.Zvalue;
+                        gyroData.DataX = _objGyro.Xvalue;
+                        gyroData.DataY = _objGyro.Yvalue;
+                        gyroData.DataZ = _objGyro.Zvalue;
                         RawData.SetData(GYRO, gyroData);
                     }
 
@@ -544,7 +543,7 @@ namespace AlgoPluginDataManager
             int polledTableCount = objAsicConfigData.objI2CDetails.I2CAddressConfigCollection.Count;
             for (int addressCounter = 0; addressCounter < polledTableCount; addressCounter++)
             {
-                I2CAddressConfig objI2CAddressConfig = (I2CAddressConfig)objAsicConfigData.objI2CDetails.I2CAddressConfigCollection[addressCounter];
+                I2CAddressConfig objI2CAddressConfig = objAsicConfigData.objI2CDetails.I2CAddressConfigCollection[addressCounter];
 
                 objAsic.I2CAddress = Convert.ToByte(objI2CAddressConfig.I2CAddress, 16);
                 objAsic.SelectedSensorInterface = ESensorInterface.I2C;
@@ -577,15 +576,13 @@ namespace AlgoPluginDataManager
                 _waitingForI2CPollingResponse.WaitOne(500);
                 if (_validI2CAddressFound == true)
                 {
-                    string data = "I2C Address Polling: " + objI2CAddressConfig.I2CAddress + " is a valid address for " + objAsicConfigData.GetType().Name;
-                    BSTUtil.BSTTraceLog.WriteLine(data);
+                    BSTUtil.BSTTraceLog.WriteLine("I2C Address Polling: " + objI2CAddressConfig.I2CAddress + " is a valid address for " + objAsicConfigData.GetType().Name);
                     objAsicConfigData.objI2CDetails.LoadAddress = objI2CAddressConfig.I2CAddress;
                     break;
                 }
                 else
                 {
-                    string data = "I2C Address Polling: " + objI2CAddressConfig.I2CAddress + " is not a valid address for " + objAsicConfigData.GetType().Name;
-                    BSTUtil.BSTTraceLog.WriteLine(data);
+                    BSTUtil.BSTTraceLog.WriteLine("I2C Address Polling: " + objI2CAddressConfig.I2CAddress + " is not a valid address for " + objAsicConfigData.GetType().Name);
                 }
 
             }
@@ -673,8 +670,8 @@ namespace AlgoPluginDataManager
             for (byte i = 1; i < _objActiveStreamingList.Count; i++)
             {
                 // The positions are computed after DefaultStreamingSettings because that call
-                // fills NumberOfSamples. The byte cast wraps if the total exceeds 255.
-                _objActiveStreamingList[i].StartingPosition = (byte)(_objActiveStreamingList[i - 1].NumberOfSamples + _objActiveStreamingList[i - 1].StartingPosition);
+                // fills NumberOfBytes. The byte cast wraps if the total exceeds 255.
+                _objActiveStreamingList[i].StartingPosition = (byte)(_objActiveStreamingList[i - 1].NumberOfBytes + _objActiveStreamingList[i - 1].StartingPosition);
             }
 
             // The common period has to be sent before the settings for each sensor.
@@ -731,14 +728,14 @@ namespace AlgoPluginDataManager
             {
                 if (_objAccel != null)
                 {
-                    if (_objAccel.AccelMode != 0)
+                    if (_objAccel.AccelMode != AccelAsic.BasicAccelModes.NORMAL_MODE)
                     {
                         _objAccel.SetMode((byte)AccelAsic.BasicAccelModes.NORMAL_MODE);
                     }
                     
-                    // A range of 3 from GetRangeSelected is left alone, and only other values are
-                    // rewritten to 2G. GRange is still forced to 2.
-                    if (_objAccel.GetRangeSelected() != 3)
+                    // A range of RANGE_SET_2G from GetRangeSelected is left alone, and only other
+                    // values are rewritten to 2G. GRange is still forced to 2.
+                    if (_objAccel.GetRangeSelected() != (byte)AccelAsic.Range.RANGE_SET_2G)
                     {
                         _objAccel.SetRange(AccelAsic.Range.RANGE_SET_2G);
                         Thread.Sleep(50);
@@ -774,11 +771,11 @@ namespace AlgoPluginDataManager
         private void Protocol_MemoryMapUpdate(byte[] memoryMap)
         {
             ECommand lCommand = (ECommand)(memoryMap[0]);
-            byte asicBusNumber = (byte)(memoryMap[1]);
-            byte memoryMapLocation = (byte)memoryMap[2];
-            byte memoryMapDataLength = (byte)memoryMap[3];
-            byte primaryInterface = (byte)memoryMap[4];
-            byte primaryInterfaceActive = (byte)(memoryMap[5]);
+            byte asicBusNumber = memoryMap[1];
+            byte memoryMapLocation = memoryMap[2];
+            byte memoryMapDataLength = memoryMap[3];
+            byte primaryInterface = memoryMap[4];
+            byte primaryInterfaceActive = memoryMap[5];
             // TransmitCommand is turned off while the register mirror is written, so those writes
             // are not sent back out. It is turned on again afterwards.
             _objAccel.TransmitCommand = false;

@@ -155,8 +155,7 @@ namespace AlgoPluginDataManager
 
             if (sensorConfig == null)
             {
-                string exceptionMsg = "Algo plug-in feature is not supported for the given SID: " + shuttleID;
-                throw new Exception(exceptionMsg);
+                throw new Exception("Algo plug-in feature is not supported for the given SID: " + shuttleID);
             }
 
             return sensorConfig;

@@ -5,7 +5,7 @@ using BSTProtocol;
 namespace AlgoPluginDataManager
 {
     /// <summary>
-    /// Base class for a single sensor's stream. Its position and sample count decide where that
+    /// Base class for a single sensor's stream. Its position and byte count decide where that
     /// sensor's bytes sit in each packet.
     /// </summary>
     public abstract class Streaming
@@ -42,40 +42,40 @@ namespace AlgoPluginDataManager
         /// <returns></returns>
         protected double CalculateSamplingTime(double rate, byte numberOfBytes, byte aswState, BSTProtocol.ESensorInterface sensorInterface)
         {
-            double dvalInter = (double)(1f / rate);
-            dvalInter = (double)(dvalInter * 1000f);
+            double samplingTime = 1f / rate;
+            samplingTime = samplingTime * 1000f;
 
-            double memTempSamplingTime = CInterfaceSelection.MinSamplingTime(sensorInterface, numberOfBytes, aswState);
-            if (dvalInter < memTempSamplingTime)
+            double minSamplingTime = CInterfaceSelection.MinSamplingTime(sensorInterface, numberOfBytes, aswState);
+            if (samplingTime < minSamplingTime)
             {
-                dvalInter = memTempSamplingTime;
+                samplingTime = minSamplingTime;
             }
 
-            if (dvalInter < 0.25)
+            if (samplingTime < 0.25)
             {
-                dvalInter = 0.25d;
+                samplingTime = 0.25d;
             }
             else
             {
-                int count = (int)Math.Ceiling(dvalInter / 0.25);
-                dvalInter = (double)(count * 0.25);
+                int count = (int)Math.Ceiling(samplingTime / 0.25);
+                samplingTime = count * 0.25;
             }
 
-            if (dvalInter >= 1)
+            if (samplingTime >= 1)
             {
-                dvalInter = Math.Round(dvalInter);
+                samplingTime = Math.Round(samplingTime);
             }
             else
             {
-                dvalInter = Math.Round(dvalInter, 3);
+                samplingTime = Math.Round(samplingTime, 3);
             }
 
-            return dvalInter;
+            return samplingTime;
         }
 
         public byte StartingPosition { get; set; }
         public Double SamplingRate { get; set; }
-        public Byte NumberOfSamples { get; set; }
+        public Byte NumberOfBytes { get; set; }
         public Double SamplingTime { get; set; }
     }
 }
